@@ -75,7 +75,7 @@ swIDAQAB
         return ok;
     }
 
-    public async Task<(bool isValid, string error, DateTime? expiresUtc)> ValidateAsync()
+    public async Task<(bool IsValid, string? Error, DateTime? ExpiresUtc)> ValidateAsync()
     {
         var currentStore = await _storeContext.GetCurrentStoreAsync();
         var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
