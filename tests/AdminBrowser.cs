@@ -35,7 +35,8 @@ internal sealed class AdminBrowser
 
     /// <summary>
     /// GETs the page and gives its fields by name as a browser would post them, a checkbox as
-    /// "true" when it is checked, plus "License" (the licence state) and "Logo" (the preview URL).
+    /// "true" when it is checked, plus "License" (the licence state), "StoreUrl" and "Logo" (the
+    /// preview URL), which bind to nothing when they are posted back with the form.
     /// </summary>
     public async Task<Dictionary<string, string>> GetAsync()
     {

@@ -67,7 +67,8 @@ namespace Nop.Services.Configuration
             var settings = new T();
             foreach (var property in typeof(T).GetProperties().Where(p => p.CanWrite))
             {
-                if (_settings.TryGetValue((Key<T>(property), storeId), out var value) || _settings.TryGetValue((Key<T>(property), 0), out value))
+                var name = Key<T>(property);
+                if (_settings.TryGetValue((name, storeId), out var value) || _settings.TryGetValue((name, 0), out value))
                     property.SetValue(settings, TypeDescriptor.GetConverter(property.PropertyType).ConvertFromInvariantString(value));
             }
 
