@@ -78,6 +78,10 @@ public class SettingsPageTests
         await browser.SaveAsync([]);
         await browser.SaveAsync([], []);
         Assert.Equal(second, (await browser.GetAsync())["Logo"]);
+
+        browser.StoreScope = 1;
+        await browser.SaveAsync(new() { ["LogoPictureId_OverrideForStore"] = "true" }, [6]);
+        Assert.Equal(HttpStatusCode.OK, (await browser.SendAsync(HttpMethod.Get, second)).StatusCode);
     }
 
     [Fact]
@@ -99,7 +103,9 @@ public class SettingsPageTests
         Assert.Equal("", store["Logo"]);
         Assert.Equal("true", store["LogoPictureId_OverrideForStore"]);
         browser.StoreScope = 0;
-        Assert.NotEqual("", (await browser.GetAsync())["Logo"]);
+        logo = (await browser.GetAsync())["Logo"];
+        Assert.NotEqual("", logo);
+        Assert.Equal(HttpStatusCode.OK, (await browser.SendAsync(HttpMethod.Get, logo)).StatusCode);
     }
 
     [Fact]

@@ -185,8 +185,14 @@ public class SimpleCleanSettingsController : BasePluginController
             // The model's id is overwritten here and below, so a picture id posted by the form is
             // never used directly.
             model.LogoPictureId = picture.Id;
-            if (oldPictureId > 0)
-                await _pictureService.DeletePictureAsync(await _pictureService.GetPictureByIdAsync(oldPictureId));
+            // At a store scope the old id may be the logo for all stores, which stays; a missing
+            // picture row is skipped.
+            if (oldPictureId > 0 && (storeScope == 0 || oldPictureId != (await _settingService.LoadSettingAsync<SimpleCleanSettings>(0)).LogoPictureId))
+            {
+                var oldPicture = await _pictureService.GetPictureByIdAsync(oldPictureId);
+                if (oldPicture != null)
+                    await _pictureService.DeletePictureAsync(oldPicture);
+            }
         }
         else
         {
@@ -238,7 +244,8 @@ public class SimpleCleanSettingsController : BasePluginController
     }
 
     /// <summary>
-    /// Deletes the stored picture and resets the id to 0, which the GET action treats as "no logo".
+    /// Deletes the scope's own picture and resets the id to 0, which the GET action treats as
+    /// "no logo". At a store scope the logo for all stores is not deleted, only hidden by the 0.
     /// </summary>
     [HttpPost]
     [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
@@ -248,7 +255,7 @@ public class SimpleCleanSettingsController : BasePluginController
         var settings = await _settingService.LoadSettingAsync<SimpleCleanSettings>(storeScope);
 
         var pictureId = settings.LogoPictureId;
-        if (pictureId > 0)
+        if (pictureId > 0 && (storeScope == 0 || pictureId != (await _settingService.LoadSettingAsync<SimpleCleanSettings>(0)).LogoPictureId))
         {
             var picture = await _pictureService.GetPictureByIdAsync(pictureId);
             // A missing picture row is skipped, and the id is still reset.
