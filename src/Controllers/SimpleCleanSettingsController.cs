@@ -16,7 +16,6 @@ using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Mvc.Filters;
 using Nop.Core.Domain.Stores;
-using Store = Nop.Core.Domain.Stores.Store;
 
 namespace Nop.Plugin.Misc.SimpleCleanSettings.Controllers;
 
@@ -148,8 +147,8 @@ public class SimpleCleanSettingsController : BasePluginController
         }
 
         // Populate license status for UI
-        var (licItemIsValid, licError, licExpiresUtc) = await _licenseService.ValidateAsync();
-        model.LicenseIsValid = licItemIsValid;
+        var (licIsValid, licError, licExpiresUtc) = await _licenseService.ValidateAsync();
+        model.LicenseIsValid = licIsValid;
         // Null errors are turned into an empty string so the view never has to check for null.
         model.LicenseError = licError ?? string.Empty;
         model.LicenseExpiresUtc = licExpiresUtc;
