@@ -283,12 +283,11 @@ public class SimpleCleanSettingsController : BasePluginController
         {
             var store = await _storeContext.GetCurrentStoreAsync();
             var storeUrl = store?.Url ?? string.Empty;
-            var nopVersion = "4.90";
             var query = System.Web.HttpUtility.ParseQueryString(string.Empty);
-            query["plugin"] = "Misc.SimpleCleanSettings";
+            query["plugin"] = SimpleCleanDefaults.SystemName;
             query["storeUrl"] = storeUrl;
-            query["nopVersion"] = nopVersion;
-            query["secret"] = "YOUR_TRIAL_API_SECRET";
+            query["nopVersion"] = "4.90";
+            query["secret"] = SimpleCleanTrialDefaults.ApiSecret;
             // TrimEnd avoids a double slash if ApiUrl ends with one. The query collection's
             // ToString yields the URL-encoded string.
             var requestUrl = $"{SimpleCleanTrialDefaults.ApiUrl.TrimEnd('/')}?{query}";

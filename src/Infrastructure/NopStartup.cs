@@ -19,7 +19,7 @@ namespace Nop.Plugin.Misc.SimpleCleanSettings.Infrastructure
         public void ConfigureServices(IServiceCollection services, IConfiguration configuration)
         {
             services.AddScoped<ISimpleCleanLicenseService, SimpleCleanLicenseService>();
-            services.AddHttpClient("SimpleCleanSettingsTrial")
+            services.AddHttpClient(SimpleCleanTrialDefaults.HttpClientName)
                 .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler());
         }
 
