@@ -184,14 +184,7 @@ public class SimpleCleanSettingsController : BasePluginController
             // The model's id is overwritten here and below, so a picture id posted by the form is
             // never used directly.
             model.LogoPictureId = picture.Id;
-            // At a store scope the old id may be the logo for all stores, which stays; a missing
-            // picture row is skipped.
-            if (oldPictureId > 0 && (storeScope == 0 || oldPictureId != (await _settingService.LoadSettingAsync<SimpleCleanSettings>(0)).LogoPictureId))
-            {
-                var oldPicture = await _pictureService.GetPictureByIdAsync(oldPictureId);
-                if (oldPicture != null)
-                    await _pictureService.DeletePictureAsync(oldPicture);
-            }
+            await DeleteScopeLogoPictureAsync(storeScope, oldPictureId);
         }
         else
         {
@@ -253,14 +246,8 @@ public class SimpleCleanSettingsController : BasePluginController
         var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
         var settings = await _settingService.LoadSettingAsync<SimpleCleanSettings>(storeScope);
 
-        var pictureId = settings.LogoPictureId;
-        if (pictureId > 0 && (storeScope == 0 || pictureId != (await _settingService.LoadSettingAsync<SimpleCleanSettings>(0)).LogoPictureId))
-        {
-            var picture = await _pictureService.GetPictureByIdAsync(pictureId);
-            // A missing picture row is skipped, and the id is still reset.
-            if (picture != null)
-                await _pictureService.DeletePictureAsync(picture);
-        }
+        // A missing picture row is skipped, and the id is still reset.
+        await DeleteScopeLogoPictureAsync(storeScope, settings.LogoPictureId);
 
         settings.LogoPictureId = 0;
         // Override is forced to true, so at a store scope the 0 is written as a store value and
@@ -270,6 +257,20 @@ public class SimpleCleanSettingsController : BasePluginController
 
         _notificationService.SuccessNotification(await _localizationService.GetResourceAsync("Admin.Plugins.Saved"));
         return RedirectToAction("Configure");
+    }
+
+    /// <summary>
+    /// Deletes the picture a scope's logo id names. At a store scope the logo for all stores stays,
+    /// and a missing picture row is skipped.
+    /// </summary>
+    private async Task DeleteScopeLogoPictureAsync(int storeScope, int pictureId)
+    {
+        if (pictureId > 0 && (storeScope == 0 || pictureId != (await _settingService.LoadSettingAsync<SimpleCleanSettings>(0)).LogoPictureId))
+        {
+            var picture = await _pictureService.GetPictureByIdAsync(pictureId);
+            if (picture != null)
+                await _pictureService.DeletePictureAsync(picture);
+        }
     }
 
     /// <summary>
